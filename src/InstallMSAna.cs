@@ -25,9 +25,8 @@ namespace MSAnaInstallation
             // %ProgramW6432% names the 64-bit Program Files folder. If that variable is not
             // defined, the literal text stays in the path.
             string execpath = Environment.ExpandEnvironmentVariables(@"%ProgramW6432%") + @"\Thermo\Proteome Discoverer 2.1\System\Release";
-            // Process.Start does not wait for the server to exit, so the later steps run while the
-            // node install may still be in progress.
-            Process.Start(execpath + @"\Thermo.Magellan.Server.exe", "-install");
+            // Wait for the server to exit, so the later steps run after the node install is done.
+            Process.Start(execpath + @"\Thermo.Magellan.Server.exe", "-install").WaitForExit();
             Console.WriteLine("Called Thermo Node install.");
         }
 
