@@ -18,6 +18,9 @@ namespace MSAnaInstallation
 
             // add msana to the percolator features (if possible)
             AdaptPercolatorFeatures();
+
+            // set the server garbage collection flag in the thermo config files
+            AdaptConfigFiles();
         }
 
         private static void CallInstall()

@@ -67,5 +67,25 @@ namespace MSAnaInstallation.Tests
             Assert.Equal(0, exitCode);
             Assert.Contains("Cleared old MS Ana library files.", output);
         }
+
+        [Fact]
+        public void ConfigFilesGetTheServerGCFlagOnce()
+        {
+            string server = Path.Combine(cwd, "Thermo.Magellan.Server.exe.config");
+            string discoverer = Path.Combine(cwd, "Thermo.Discoverer.exe.config");
+            File.WriteAllText(server, "<configuration>\n  <runtime>\n  </runtime>\n</configuration>\n");
+            File.WriteAllText(discoverer, "<configuration>\n  <appSettings/>\n</configuration>\n");
+
+            RunInstaller();
+            Assert.Equal("<configuration>\n  <runtime>\n\t\t<gcServer enabled=\"true\"/>\n  </runtime>\n</configuration>\n",
+                File.ReadAllText(server));
+            Assert.Equal("<configuration>\n  <appSettings/>\n  <runtime>\n\t\t<gcServer enabled=\"true\"/>\n  </runtime>\n</configuration>\n",
+                File.ReadAllText(discoverer));
+
+            byte[] serverOnce = File.ReadAllBytes(server), discovererOnce = File.ReadAllBytes(discoverer);
+            RunInstaller();
+            Assert.Equal(serverOnce, File.ReadAllBytes(server));
+            Assert.Equal(discovererOnce, File.ReadAllBytes(discoverer));
+        }
     }
 }
