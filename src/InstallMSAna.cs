@@ -66,9 +66,9 @@ namespace MSAnaInstallation
                         // Finding the GUID anywhere in any line leaves the file untouched on disk.
                         writenode = false;
                     }
-                    // This is an exact match, so a closing tag with surrounding whitespace gets no
-                    // insertion, yet the file is still rewritten.
-                    if (line == "</FeatureList>")
+                    // This is a Contains match, so a closing tag with surrounding whitespace gets the
+                    // insertion too.
+                    if (line.Contains("</FeatureList>"))
                     {
                         if (!containsnode)
                         {

@@ -69,6 +69,28 @@ namespace MSAnaInstallation.Tests
         }
 
         [Fact]
+        public void PercolatorFeaturesGetTheNodeBlockOnceBeforeAnIndentedClosingLine()
+        {
+            string features = HostData + "/MagellanDBs/percolator.features";
+            Directory.CreateDirectory(Path.GetDirectoryName(features));
+            string other = "  <NodeSpecific NodeGuid=\"0A1B2C3D-0000-4000-8000-000000000001\" NodeName=\"Other\">";
+            File.WriteAllText(features, "<FeatureList>\n" + other + "\n    <Feature>1</Feature>\n  </NodeSpecific>\n  </FeatureList>\n");
+
+            RunInstaller();
+            string[] lines = File.ReadAllLines(features);
+            int block = Array.FindIndex(lines, l => l.Contains(Guid));
+            Assert.Single(lines, l => l.Contains(Guid));
+            Assert.Contains("<Feature>39021040-96B9-4EFF-B909-D41BD840C44C</Feature>", lines[block + 1]);
+            Assert.Equal("  </NodeSpecific>", lines[block + 5]);
+            Assert.Equal("  </FeatureList>", lines[block + 6]);
+            Assert.Equal(other, lines[1]);
+
+            byte[] once = File.ReadAllBytes(features);
+            RunInstaller();
+            Assert.Equal(once, File.ReadAllBytes(features));
+        }
+
+        [Fact]
         public void ConfigFilesGetTheServerGCFlagOnce()
         {
             string server = Path.Combine(cwd, "Thermo.Magellan.Server.exe.config");
