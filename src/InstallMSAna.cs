@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Configuration;
 using System.IO;
 using System.Text;
 
